@@ -45,10 +45,10 @@ namespace Manito
         /// </summary>
         private const int ManitoMaxParcelItems = 10;
 
-        public Dialog_ManitoSend(CompLaunchable launchable, bool replyMode)
+        public Dialog_ManitoSend(CompLaunchable launchable, bool isReply)
         {
             this.launchable = launchable;
-            this.replyMode = replyMode;
+            this.replyMode = isReply;
             this.doCloseX = true;
             // The game pauses and clicks outside the window are blocked while the dialog is open.
             this.forcePause = true;

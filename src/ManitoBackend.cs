@@ -23,7 +23,7 @@ namespace Manito
         // Shared HTTP client — reused everywhere to avoid socket exhaustion.
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
-        private const string DbUrl = "https://gift-exchange-db.example";
+        private static readonly string DbUrl = Environment.GetEnvironmentVariable("MANITO_DB_URL") ?? "https://gift-exchange-db.example";
         private static bool _authErrorLogged;
         private static bool _deliveryDeleteErrorLogged;
 
