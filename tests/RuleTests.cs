@@ -50,7 +50,7 @@ namespace Manito.Tests
         }
 
         [Fact]
-        public void LaunchIsRefusedForEmptyOverfullAndOverpricedPods()
+        public void LaunchIsRefusedForEmptyOverfullAndOverpricedPodsAndCapZeroIsNoLimit()
         {
             void Refused(Action fill, float cap, string message, string summary = null)
             {
@@ -73,6 +73,14 @@ namespace Manito.Tests
             Refused(() => Pods[0].GetComp<CompTransporter>().innerContainer.ClearAndDestroyContents(), 5000f, "[Manito] Transport pods are empty.");
             Refused(() => Load(1, "Steel", 75 * 10), 5000f, "Manito_TooManyItems".Translate(11, 10));
             Refused(() => { }, 50f, "Manito_TooExpensive".Translate("57", "50"), "[red] Items: 1 / 10, value: 57 / 50");
+
+            NewGame(0f);
+            Load(0, "Steel", 30);
+            Command(Pods[0], "Manito_SendLabel").action();
+            Assert.Contains("[gray] Items: 1 / 10, value: 57 / " + "Manito_Unlimited".Translate(), Draw());
+            Press("Manito_LaunchButton");
+            Assert.True(Shown("Manito_Launched".Translate()));
+            WaitFor(() => Db("parcels").HasValues);
         }
 
         [Fact]
@@ -82,9 +90,10 @@ namespace Manito.Tests
             IncidentDef incident = DefDatabase<IncidentDef>.GetNamed("Manito_GiftDelivery");
             PutDb("parcels/stale", "{\"senderId\":\"other\",\"recipientId\":\"\",\"timestampTicks\":" + (DateTime.UtcNow.Ticks - TimeSpan.FromHours(25).Ticks) + "}");
             Upload(Parcel(Comp.UserId, "", Make("Steel", 30)));
+            Upload(Parcel("other", "someone-else", Make("Steel", 30)));
             Assert.False(incident.Worker.TryExecute(new IncidentParms { target = Find.AnyPlayerHomeMap }));
             Assert.Equal(JTokenType.Null, Db("parcels/stale").Type);
-            Assert.Single((JObject)Db("parcels"));
+            Assert.Equal(2, ((JObject)Db("parcels")).Count);
 
             Prefs.DevMode = true;
             Assert.True(incident.Worker.TryExecute(new IncidentParms { target = Find.AnyPlayerHomeMap, forced = true }));
@@ -105,6 +114,50 @@ namespace Manito.Tests
             Assert.Null(Colonist.CurJob);
             Assert.Single(MapComp.PendingCargos);
             Assert.DoesNotContain(Find.AnyPlayerHomeMap.AllThings, t => t.def.defName == "Steel");
+        }
+
+        [Fact]
+        public void ASecondRequestReplacesTheFirstAndCargoIsDeliveredOnce()
+        {
+            NewGame();
+            MapComp.RegisterIncomingCargo(Parcel("first-cargo", "", Make("Steel", 30)));
+            MapComp.RegisterIncomingCargo(Parcel("second-cargo", "", Make("Silver", 10)));
+            PendingCargo second = MapComp.PendingCargos[1];
+            CommsConsole.GetFloatMenuOptions(Colonist).First().action();
+            CommsConsole.GetFloatMenuOptions(Colonist).Last().action();
+            MapComp.RequestDrop(second);
+            MapComp.RequestDrop(second);
+            Tick(60);
+            Assert.Equal("first-cargo", MapComp.PendingCargos.Single().Parcel.SenderId);
+            Assert.Single(Find.AnyPlayerHomeMap.AllThings, t => t.def.defName == "Silver");
+            Assert.DoesNotContain(Find.AnyPlayerHomeMap.AllThings, t => t.def.defName == "Steel");
+        }
+
+        [Fact]
+        public void ReplyWindowClosesAfterADay()
+        {
+            NewGame();
+            Comp.OnParcelReceived(Parcel("sender-late"));
+            Tick(59999);
+            Assert.True(Comp.CanReplyNow());
+            Tick(1);
+            Assert.False(Comp.CanReplyNow());
+        }
+
+        [Fact]
+        public void ScrubDropsUnknownReferencesAndLosesUnknownOrBrokenThings()
+        {
+            NewGame();
+            var result = ManitoCompatibilityScrubber.Scrub("<manitoItem><thing Class=\"Verse.Pawn\"><def>Human</def>"
+                + "<equipment><li><weapon>RemovedGun</weapon></li></equipment><apparel><li><thingDef>Steel</thingDef></li></apparel>"
+                + "<traits><li><def>RemovedTrait</def></li></traits><stockEntries><keys><li>RemovedGroup</li></keys><values><li>3</li></values></stockEntries>"
+                + "<hediffs><li><hediffDef>RemovedHediff</hediffDef></li></hediffs></thing></manitoItem>");
+            Assert.False(result.FullyLost);
+            Assert.Equal(5, result.DroppedSubnodes);
+            Assert.Contains("<thingDef>Steel</thingDef>", result.Xml);
+            Assert.DoesNotContain("Removed", result.Xml);
+            Assert.True(ManitoCompatibilityScrubber.Scrub("<manitoItem><thing><def>RemovedThing</def></thing></manitoItem>").FullyLost);
+            Assert.True(ManitoCompatibilityScrubber.Scrub("<manitoItem><thing>").FullyLost);
         }
 
         [Fact]
