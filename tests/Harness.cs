@@ -134,6 +134,8 @@ namespace Manito.Tests
             Assert.True(condition());
         }
 
+        public static void OpenSettings() => Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<ManitoMod>()));
+
         public static List<string> Draw() => Find.WindowStack.DrawFrame();
 
         public static void Press(string key)

@@ -32,7 +32,7 @@ namespace Manito.Tests
         public void J2_SettingsWindowShowsClampsAndWritesTheCap()
         {
             NewGame();
-            Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<ManitoMod>()));
+            OpenSettings();
             Assert.Contains("Parcel value cap: 5000", Draw());
             Find.WindowStack.TypedText = "250000";
             Draw();
@@ -48,7 +48,7 @@ namespace Manito.Tests
             NewGame();
             Prefs.DevMode = true;
             Upload(Parcel(Comp.UserId, "", Make("Steel", 30)));
-            Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<ManitoMod>()));
+            OpenSettings();
             Press("Manito_DebugReceiveButton");
             Assert.Contains(Find.AnyPlayerHomeMap.AllThings, t => t.def.defName == "Steel" && t.stackCount == 30);
             Assert.True(Shown("Manito_DebugReceived".Translate()));
@@ -62,7 +62,7 @@ namespace Manito.Tests
             NewGame();
             Prefs.DevMode = true;
             Upload(Parcel("other-j4", "", Make("Steel", 30)));
-            Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<ManitoMod>()));
+            OpenSettings();
             Press("Manito_DebugDetectButton");
             Assert.Equal("debug_detect", MapComp.PendingCargos.Single().Source);
             Assert.Equal("Manito_CargoDetectedLabel".Translate(), Letters.Last().label);
@@ -169,7 +169,7 @@ namespace Manito.Tests
             ManitoParcel parcel = Parcel("sender-j10", "", Make("Steel", 30), lost, partial);
             Upload(parcel);
             Prefs.DevMode = true;
-            Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<ManitoMod>()));
+            OpenSettings();
             Press("Manito_DebugReceiveButton");
 
             Letter_ManitoGift letter = Letters.OfType<Letter_ManitoGift>().Single();
@@ -234,7 +234,7 @@ namespace Manito.Tests
             NewGame();
             Prefs.DevMode = true;
             Upload(Parcel("sender-j14", "", Make("Steel", 30)));
-            Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<ManitoMod>()));
+            OpenSettings();
             Press("Manito_DebugReceiveButton");
             MapComp.RegisterIncomingCargo(Parcel("other-j14", "", Make("Silver", 10)), "debug_incident");
             string userId = Comp.UserId;

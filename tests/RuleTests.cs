@@ -19,7 +19,7 @@ namespace Manito.Tests
         {
             NewGame();
             Prefs.DevMode = true;
-            Find.WindowStack.Add(new Dialog_ModSettings(LoadedModManager.GetMod<ManitoMod>()));
+            OpenSettings();
             Press("Manito_DebugDetectButton");
             Assert.True(Shown("Manito_DebugNoParcels".Translate()));
             Assert.Empty(MapComp.PendingCargos);
