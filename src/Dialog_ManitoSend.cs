@@ -272,9 +272,12 @@ namespace Manito
                     parcel.RecipientId = gameComponent.LastReceivedSenderId;
                 }
 
-                // The upload starts before any pod is changed, so a rejection or failure above
-                // leaves the pods and their contents in place.
-                ManitoBackend.AddParcelAsync(parcel);
+                // The upload is waited for before any pod is changed, so a rejection above or a
+                // failed upload leaves the pods and their contents in place.
+                if (!ManitoBackend.AddParcelAsync(parcel).GetAwaiter().GetResult())
+                {
+                    throw new InvalidOperationException("The parcel upload failed.");
+                }
 
                 // One new group ID is shared by every leaving skyfaller from this launch.
                 int groupId = Find.UniqueIDsManager.GetNextTransporterGroupID();
@@ -337,7 +340,7 @@ namespace Manito
             }
             catch (Exception e)
             {
-                // An exception from serialization, the upload call or pod removal is logged and
+                // An exception from serialization, a failed upload or pod removal is logged and
                 // reported, and the dialog stays open.
                 Log.Error($"[Manito] Failed to prepare the parcel: {e}");
                 Messages.Message("[Manito] Failed to send the parcel.", MessageTypeDefOf.RejectInput, false);

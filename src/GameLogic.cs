@@ -63,6 +63,13 @@ namespace Manito
                 return false;
             }
 
+            // With no map target, falls back to any player home map.
+            var map = parms.target as Map ?? Find.AnyPlayerHomeMap;
+            if (map == null)
+            {
+                return false;
+            }
+
             // Waits synchronously for the server's answer; a null result means nothing is waiting
             // for this user, and the incident does not fire.
             var parcel = ManitoBackend.TakeParcelForAsync(gameComponent.UserId, Prefs.DevMode).GetAwaiter().GetResult();
@@ -72,13 +79,6 @@ namespace Manito
                 {
                     Log.Message("[Manito] GiftDelivery: no receivable parcel on server.");
                 }
-                return false;
-            }
-
-            // With no map target, falls back to any player home map.
-            var map = parms.target as Map ?? Find.AnyPlayerHomeMap;
-            if (map == null)
-            {
                 return false;
             }
 

@@ -28,7 +28,7 @@ namespace Manito
         private static bool _deliveryDeleteErrorLogged;
 
         // ---- Drop ----
-        public static async Task AddParcelAsync(ManitoParcel parcel)
+        public static async Task<bool> AddParcelAsync(ManitoParcel parcel)
         {
             try
             {
@@ -39,7 +39,7 @@ namespace Manito
                 if (!res.IsSuccessStatusCode)
                 {
                     Log.Warning($"[Manito] AddParcel HTTP {(int)res.StatusCode}");
-                    return;
+                    return false;
                 }
                 Log.Message($"[Manito] Parcel queued (id={parcel.Id}, items={parcel.Items.Count}, reply={parcel.RecipientId != null}).");
                 // Log the drop for admin reward tracking.
@@ -54,10 +54,12 @@ namespace Manito
                     ["recipientId"]    = parcel.RecipientId ?? "",
                     ["timestampTicks"] = parcel.TimestampTicks,
                 }).ConfigureAwait(false);
+                return true;
             }
             catch (Exception e)
             {
                 Log.Error("[Manito] AddParcel failed: " + e.Message);
+                return false;
             }
         }
 
@@ -134,7 +136,11 @@ namespace Manito
                 }
 
                 var deleteResp = await Http.DeleteAsync($"{DbUrl}/parcels/{chosen.Name}.json").ConfigureAwait(false);
-                // note: parcel stays in server on failure
+                if (!deleteResp.IsSuccessStatusCode)
+                {
+                    Log.Warning($"[Manito] TakeParcel delete HTTP {(int)deleteResp.StatusCode}");
+                    return null;
+                }
 
                 return FromJson(chosen.Name, (JObject)chosen.Value);
             }

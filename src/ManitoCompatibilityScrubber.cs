@@ -81,7 +81,7 @@ namespace Manito
                 }
                 foreach (var node in toRemove)
                 {
-                    var target = FindAncestorLi(node) ?? node.ParentNode;
+                    var target = FindAncestorLi(node) ?? node;
                     if (target != null) target.ParentNode?.RemoveChild(target);
                     count++;
                 }

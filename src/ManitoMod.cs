@@ -16,6 +16,7 @@ namespace Manito
     public class ManitoMod : Mod
     {
         private ManitoSettings settings;
+        private string maxValueBuffer;
 
         public ManitoMod(ModContentPack content) : base(content)
         {
@@ -39,9 +40,8 @@ namespace Manito
             // 100000.
             listing.Label(
                 "Manito_SettingsMaxValue".Translate() + ": " + (settings.maxParcelValue <= 0f ? "∞" : settings.maxParcelValue.ToString("F0")));
-            // The edit buffer is rebuilt from the stored value each time the window is drawn.
-            string buffer = settings.maxParcelValue.ToString("F0");
-            listing.TextFieldNumeric(ref settings.maxParcelValue, ref buffer, 0f, 100000f);
+            // The edit buffer is kept between draws, so a cleared or half-typed field stays as typed.
+            listing.TextFieldNumeric(ref settings.maxParcelValue, ref maxValueBuffer, 0f, 100000f);
 
             listing.Gap(8f);
             if (Prefs.DevMode)

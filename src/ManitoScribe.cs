@@ -26,6 +26,7 @@ namespace Manito
             }
             catch (Exception ex)
             {
+                Scribe.saver.ForceStop();
                 Log.Error("[Manito] Serialize failed: " + ex);
                 return null;
             }
@@ -59,6 +60,7 @@ namespace Manito
             }
             catch (Exception ex)
             {
+                Scribe.loader.ForceStop();
                 Log.Warning("[Manito] Deserialize failed: " + ex.Message);
                 return null;
             }

@@ -22,7 +22,7 @@ namespace Manito.Tests
 {
     public static class Harness
     {
-        public static readonly DatabaseServer Server = DatabaseServer.Start();
+        public static DatabaseServer Server = DatabaseServer.Start();
         public static readonly List<string> LoadLog;
         public static readonly float CapAtLoad;
         private static readonly HttpClient Http = new HttpClient();

@@ -4,6 +4,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using ManitoStubs;
 using Newtonsoft.Json.Linq;
 using RimWorld;
 using Verse;
@@ -73,6 +74,23 @@ namespace Manito.Tests
             Refused(() => Pods[0].GetComp<CompTransporter>().innerContainer.ClearAndDestroyContents(), 5000f, "[Manito] Transport pods are empty.");
             Refused(() => Load(1, "Steel", 75 * 10), 5000f, "Manito_TooManyItems".Translate(11, 10));
             Refused(() => { }, 50f, "Manito_TooExpensive".Translate("57", "50"), "[red] Items: 1 / 10, value: 57 / 50");
+
+            NewGame();
+            Load(0, "Steel", 30);
+            Command(Pods[0], "Manito_SendLabel").action();
+            int port = new Uri(Server.Url).Port;
+            Server.Dispose();
+            try
+            {
+                Press("Manito_LaunchButton");
+            }
+            finally
+            {
+                Server = DatabaseServer.Start(port);
+            }
+            Assert.True(Shown("[Manito] Failed to send the parcel."));
+            Assert.IsType<Dialog_ManitoSend>(Find.WindowStack.Top);
+            Assert.Equal(30, Pods[0].GetComp<CompTransporter>().innerContainer.Single().stackCount);
 
             NewGame(0f);
             Load(0, "Steel", 30);
@@ -156,6 +174,10 @@ namespace Manito.Tests
             Assert.Equal(5, result.DroppedSubnodes);
             Assert.Contains("<thingDef>Steel</thingDef>", result.Xml);
             Assert.DoesNotContain("Removed", result.Xml);
+            result = ManitoCompatibilityScrubber.Scrub("<manitoItem><thing><def>Steel</def><stuff>RemovedStuff</stuff></thing></manitoItem>");
+            Assert.False(result.FullyLost);
+            Assert.Contains("<def>Steel</def>", result.Xml);
+            Assert.DoesNotContain("Removed", result.Xml);
             Assert.True(ManitoCompatibilityScrubber.Scrub("<manitoItem><thing><def>RemovedThing</def></thing></manitoItem>").FullyLost);
             Assert.True(ManitoCompatibilityScrubber.Scrub("<manitoItem><thing>").FullyLost);
         }
@@ -164,7 +186,10 @@ namespace Manito.Tests
         public void ParcelWithNothingDeliverableSendsOnlyTheLostLetter()
         {
             NewGame();
-            ManitoReceiver.Deliver(Parcel("sender-lost", "", Make("Corpse_Human", 1)));
+            ManitoParcel parcel = Parcel("sender-lost", "", Make("Corpse_Human", 1), Make("Steel", 30));
+            parcel.Items[1].Xml = parcel.Items[1].Xml.Replace("<stackCount>30</stackCount>", "<stackCount>abc</stackCount>");
+            ManitoReceiver.Deliver(parcel);
+            Assert.Equal(LoadSaveMode.Inactive, Scribe.mode);
             Letter letter = Letters.Single();
             Assert.Equal("Parcel lost", letter.label);
             Assert.Contains("Manito_AllItemsLost".Translate(), letter.text);

@@ -58,6 +58,12 @@ namespace Verse
             Scribe.mode = LoadSaveMode.Inactive;
         }
 
+        public void ForceStop()
+        {
+            doc = null;
+            Scribe.mode = LoadSaveMode.Inactive;
+        }
+
         internal XmlElement Add(string name, string value = null)
         {
             XmlElement element = doc.CreateElement(name);
@@ -90,6 +96,13 @@ namespace Verse
             {
                 exposable.ExposeData();
             }
+            initList.Clear();
+            cur = null;
+            Scribe.mode = LoadSaveMode.Inactive;
+        }
+
+        public void ForceStop()
+        {
             initList.Clear();
             cur = null;
             Scribe.mode = LoadSaveMode.Inactive;

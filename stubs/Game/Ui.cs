@@ -253,6 +253,10 @@ namespace Verse
         /// <summary>A parsed entry is clamped to min..max, and the buffer shows the clamped value.</summary>
         public void TextFieldNumeric(ref float val, ref string buffer, float min = 0f, float max = 1E+09f)
         {
+            if (buffer == null)
+            {
+                buffer = val.ToString(CultureInfo.InvariantCulture);
+            }
             string typed = Find.WindowStack.TakeTyped();
             if (typed != null)
             {
