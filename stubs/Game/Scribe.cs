@@ -54,8 +54,7 @@ namespace Verse
         public void FinalizeSaving()
         {
             doc.Save(path);
-            doc = null;
-            Scribe.mode = LoadSaveMode.Inactive;
+            ForceStop();
         }
 
         public void ForceStop()
@@ -96,9 +95,7 @@ namespace Verse
             {
                 exposable.ExposeData();
             }
-            initList.Clear();
-            cur = null;
-            Scribe.mode = LoadSaveMode.Inactive;
+            ForceStop();
         }
 
         public void ForceStop()
