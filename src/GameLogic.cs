@@ -41,8 +41,7 @@ namespace Manito
             Toil use = ToilMaker.MakeToil("ManitoRequestDrop_Use");
             use.initAction = () =>
             {
-                var map = pawn.Map;
-                map?.GetComponent<ManitoMapComponent>()?.ExecuteQueuedDrop(pawn);
+                pawn.Map?.GetComponent<ManitoMapComponent>()?.ExecuteQueuedDrop(pawn);
             };
             use.defaultCompleteMode = ToilCompleteMode.Instant;
             yield return use;

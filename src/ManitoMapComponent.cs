@@ -66,7 +66,7 @@ namespace Manito
 
             _pending.Remove(cargo);
             ManitoReceiver.Deliver(cargo.Parcel, cargo.Source, map);
-            if (ManitoGameComponent.Get() is ManitoGameComponent i) i.OnParcelReceived(cargo.Parcel);
+            ManitoGameComponent.Get()?.OnParcelReceived(cargo.Parcel);
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace Manito
             }
 
             ManitoReceiver.Deliver(cargo.Parcel, cargo.Source, map);
-            if (ManitoGameComponent.Get() is ManitoGameComponent i) i.OnParcelReceived(cargo.Parcel);
+            ManitoGameComponent.Get()?.OnParcelReceived(cargo.Parcel);
         }
 
         public override void MapComponentTick()

@@ -21,8 +21,7 @@ namespace Manito
                 Scribe.saver.InitSaving(tempPath, "manitoItem");
                 Scribe_Deep.Look(ref thing, "thing");
                 Scribe.saver.FinalizeSaving();
-                string xml = File.ReadAllText(tempPath);
-                return xml;
+                return File.ReadAllText(tempPath);
             }
             catch (Exception ex)
             {

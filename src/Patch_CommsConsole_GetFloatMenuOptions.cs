@@ -53,17 +53,15 @@ namespace Manito
             // runs do not break the loop.
             foreach (PendingCargo cargo in mapComp.PendingCargos.ToArray())
             {
-                PendingCargo capturedCargo = cargo;
-                Building_CommsConsole capturedConsole = __instance;
-                string hint = BuildGarbledHint(capturedCargo.Parcel?.Message, capturedCargo.Parcel?.Id);
+                string hint = BuildGarbledHint(cargo.Parcel?.Message, cargo.Parcel?.Id);
                 yield return new FloatMenuOption(
                     "Manito_CommsRequestDrop".Translate(hint),
                     delegate
                     {
-                        mapComp.QueueDropRequest(myPawn, capturedCargo);
+                        mapComp.QueueDropRequest(myPawn, cargo);
                         Job job = JobMaker.MakeJob(
                             DefDatabase<JobDef>.GetNamed("Manito_RequestDrop"),
-                            capturedConsole);
+                            __instance);
                         myPawn.jobs.TryTakeOrderedJob(job, JobTag.Misc);
                     });
             }
