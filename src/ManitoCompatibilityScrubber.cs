@@ -36,7 +36,7 @@ namespace Manito
                 if (rootDef != null)
                 {
                     var defName = rootDef.InnerText?.Trim();
-                    if (!string.IsNullOrEmpty(defName) && Verse.DefDatabase<ThingDef>.GetNamedSilentFail(defName) == null)
+                    if (!string.IsNullOrEmpty(defName) && DefDatabase<ThingDef>.GetNamedSilentFail(defName) == null)
                         return new Result { FullyLost = true };
                 }
 
@@ -82,7 +82,7 @@ namespace Manito
                 foreach (var node in toRemove)
                 {
                     var target = FindAncestorLi(node) ?? node;
-                    if (target != null) target.ParentNode?.RemoveChild(target);
+                    target.ParentNode?.RemoveChild(target);
                     count++;
                 }
             }
@@ -116,7 +116,7 @@ namespace Manito
         private static int PurgeInventoryStock(XmlDocument doc)
         {
             int count = 0;
-            // stockEntries is a DefMap&lt;InventoryStockGroupDef,int&gt; inside inventoryStock.
+            // stockEntries is a DefMap<InventoryStockGroupDef, int> inside inventoryStock.
             var keyNodes = doc.SelectNodes("//stockEntries/keys/li");
             if (keyNodes == null) return 0;
             var toRemoveIndices = new List<int>();
@@ -140,7 +140,7 @@ namespace Manito
                 // Collect children into a stable list first — the live ChildNodes
                 // collection shifts when we call RemoveChild, which trips an
                 // InvalidOperationException.
-                var children = new System.Collections.Generic.List<XmlNode>();
+                var children = new List<XmlNode>();
                 foreach (XmlNode child in listNode.ChildNodes) children.Add(child);
                 foreach (var i in toRemoveIndices)
                 {
