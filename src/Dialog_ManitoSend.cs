@@ -244,13 +244,13 @@ namespace Manito
                     return;
                 }
 
-                var settingsFinal = LoadedModManager.GetMod<ManitoMod>()?.GetSettings<ManitoSettings>();
+                var settings = LoadedModManager.GetMod<ManitoMod>()?.GetSettings<ManitoSettings>();
                 // Same value rule as the dialog summary: the cap applies only when settings exist
                 // and the cap is above zero.
-                if (settingsFinal != null && settingsFinal.maxParcelValue > 0f && totalParcelValue > settingsFinal.maxParcelValue)
+                if (settings != null && settings.maxParcelValue > 0f && totalParcelValue > settings.maxParcelValue)
                 {
                     Messages.Message(
-                        "Manito_TooExpensive".Translate(totalParcelValue.ToString("F0"), settingsFinal.maxParcelValue.ToString("F0")),
+                        "Manito_TooExpensive".Translate(totalParcelValue.ToString("F0"), settings.maxParcelValue.ToString("F0")),
                         MessageTypeDefOf.RejectInput,
                         false);
                     return;
@@ -292,12 +292,12 @@ namespace Manito
                             continue;
                         }
 
-                        var mapLocal = pod.Map;
+                        var podMap = pod.Map;
                         var center = pod.Position;
-                        var launchable = pod.GetComp<CompLaunchable>();
+                        var podLaunchable = pod.GetComp<CompLaunchable>();
                         // Each pod with a refuelable component has all of its remaining fuel
                         // consumed.
-                        var fuel = launchable?.Refuelable;
+                        var fuel = podLaunchable?.Refuelable;
                         if (fuel != null)
                         {
                             fuel.ConsumeFuel(fuel.Fuel);
@@ -318,7 +318,7 @@ namespace Manito
 
                         // The leaving skyfaller spawns at the pod's cell before the pod itself is
                         // vanished.
-                        GenSpawn.Spawn(skyfaller, center, mapLocal, WipeMode.Vanish);
+                        GenSpawn.Spawn(skyfaller, center, podMap, WipeMode.Vanish);
                         pod.Destroy(DestroyMode.Vanish);
                     }
                 }

@@ -91,9 +91,9 @@ namespace Manito
 
             // The notice count adds lost and partial items, so 2 lost and 1 partial gives a count
             // of 3.
-            int notLost = lostCount + partialCount;
-            string finalMessage = notLost > 0
-                ? (string)(baseMessage + "\n\n" + ("Manito_PartialLossNotice".Translate(notLost)))
+            int lostOrPartialCount = lostCount + partialCount;
+            string finalMessage = lostOrPartialCount > 0
+                ? (string)(baseMessage + "\n\n" + ("Manito_PartialLossNotice".Translate(lostOrPartialCount)))
                 : baseMessage;
 
             Letter_ManitoGift letter = (Letter_ManitoGift)LetterMaker.MakeLetter(
